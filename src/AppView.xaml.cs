@@ -13,7 +13,7 @@ namespace ValveControl
         /// </summary>
         public AppView()
         {
-            // Loads the window, which hosts a PositionView.
+            // Loads the window, which hosts a PositionView, an ImageView and a StatusBarView.
             InitializeComponent();
         }
     }

@@ -20,7 +20,7 @@ namespace ValveControl
                 .CombineLatest(Interface.Configuration.ToObservable())
                 .Where(state => state.Item1 >= 1 && state.Item1 <= state.Item2.MaxPosition)
                 .Select(state => $@"visuals\valve-config{state.Item2.Configuration}-pos{state.Item1}.png")
-                .ToPropertyEx(this, model => model.ImagePath);
+                .ToPropertyEx(this, model => model.ImagePath, scheduler: RxApp.MainThreadScheduler);
         }
     }
 }

@@ -40,8 +40,8 @@ namespace ValveControl
             // An IValveInterface must be registered with Splat before construction.
             Interface = Locator.Current.GetService<IValveInterface>();
 
-            Interface.Status.ToPropertyEx(this, model => model.Status);
-            Interface.Position.ToPropertyEx(this, model => model.Position);
+            Interface.Status.ToPropertyEx(this, model => model.Status, scheduler: RxApp.MainThreadScheduler);
+            Interface.Position.ToPropertyEx(this, model => model.Position, scheduler: RxApp.MainThreadScheduler);
         }
     }
 }
