@@ -12,7 +12,8 @@ import tty
 
 # Highest position of each configuration index.
 MAX_POSITIONS = [2, 5, 5, 5, 6]
-MOVE_SECONDS = 0.4
+# Each step of a move or calibration lasts many of ValveInterface's 25 ms polls, even on a busy machine.
+MOVE_SECONDS = 1.0
 CALIBRATE = 10001
 
 

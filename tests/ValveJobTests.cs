@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Resources;
+using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
 using Splat;
@@ -17,9 +19,42 @@ namespace ValveControl.Tests
     /// </summary>
     public class ValveFixture
     {
+        private readonly EventLoopScheduler _uiThread = new EventLoopScheduler();
+
         public ValveFixture()
         {
             Locator.CurrentMutable.RegisterConstant<IValveInterface>(new ValveInterface());
+        }
+
+        /// <summary>
+        /// Runs a test on one thread, as the program runs its views on the UI thread: ReactiveUI's
+        /// change notifications are not safe across threads. View models built there take that
+        /// thread as RxApp.MainThreadScheduler, which a test runner keeps per thread, and each await
+        /// comes back to it.
+        /// </summary>
+        public Task OnUiThread(Func<Task> test)
+        {
+            var started = new TaskCompletionSource<Task>();
+            _uiThread.Schedule(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new UiContext(_uiThread));
+                RxApp.MainThreadScheduler = _uiThread;
+                started.SetResult(test());
+            });
+            return started.Task.Unwrap();
+        }
+
+        private class UiContext : SynchronizationContext
+        {
+            private readonly IScheduler _thread;
+
+            public UiContext(IScheduler thread)
+            {
+                _thread = thread;
+            }
+
+            public override void Post(SendOrPostCallback callback, object state) =>
+                _thread.Schedule(() => callback(state));
         }
     }
 
@@ -36,9 +71,15 @@ namespace ValveControl.Tests
     public class ValveJobTests
     {
         private static readonly TimeSpan Patience = TimeSpan.FromSeconds(10);
+        private readonly ValveFixture _valve;
 
         private readonly ValveConfiguration _configuration =
             ValveConfiguration.FromConfigurationIndex(int.Parse(Environment.GetEnvironmentVariable("VALVE_CONFIG")));
+
+        public ValveJobTests(ValveFixture valve)
+        {
+            _valve = valve;
+        }
 
         private static Task<T> Until<T>(IObservable<T> values, Func<T, bool> wanted) =>
             values.FirstAsync(wanted).Timeout(Patience).ToTask();
@@ -48,17 +89,17 @@ namespace ValveControl.Tests
                 state => state.Item1 == ValveStatus.Ready && state.Item2 > 0);
 
         [Fact]
-        public async Task ShowsTheValveConfiguration()
+        public Task ShowsTheValveConfiguration() => _valve.OnUiThread(async () =>
         {
             var statusBar = new StatusBarViewModel();
             var position = new PositionViewModel();
 
             await Until(statusBar.WhenAnyValue(x => x.ConfigurationString), text => text == _configuration.ConfigurationString);
             await Until(position.WhenAnyValue(x => x.MaxPosition), max => max == _configuration.MaxPosition);
-        }
+        });
 
         [Fact]
-        public async Task MovesThroughBusyToTheChosenPosition()
+        public Task MovesThroughBusyToTheChosenPosition() => _valve.OnUiThread(async () =>
         {
             var position = new PositionViewModel();
             var statusBar = new StatusBarViewModel();
@@ -76,10 +117,10 @@ namespace ValveControl.Tests
             await Until(position.WhenAnyValue(x => x.Status), status => status == ValveStatus.Ready);
             Assert.Equal(target, position.Position);
             await Until(statusBar.CalibrateCommand.CanExecute, canExecute => canExecute);
-        }
+        });
 
         [Fact]
-        public async Task PositionOutsideTheRangeMovesNothing()
+        public Task PositionOutsideTheRangeMovesNothing() => _valve.OnUiThread(async () =>
         {
             var position = new PositionViewModel();
             var valve = Locator.Current.GetService<IValveInterface>();
@@ -93,10 +134,10 @@ namespace ValveControl.Tests
 
             Assert.Equal(ValveStatus.Ready, position.Status);
             Assert.Equal(before, position.Position);
-        }
+        });
 
         [Fact]
-        public async Task CalibratesThroughCalibratingToPositionOne()
+        public Task CalibratesThroughCalibratingToPositionOne() => _valve.OnUiThread(async () =>
         {
             var position = new PositionViewModel();
             var statusBar = new StatusBarViewModel();
@@ -114,10 +155,10 @@ namespace ValveControl.Tests
 
             await Until(statusBar.WhenAnyValue(x => x.Status, x => x.Position),
                 state => state.Item1 == ValveStatus.Ready && state.Item2 == 1);
-        }
+        });
 
         [Fact]
-        public async Task ShowsThePictureOfTheConfigurationAndPosition()
+        public Task ShowsThePictureOfTheConfigurationAndPosition() => _valve.OnUiThread(async () =>
         {
             var position = new PositionViewModel();
             var image = new ImageViewModel();
@@ -137,6 +178,6 @@ namespace ValveControl.Tests
                 foreach (var picture in Enumerable.Range(1, configuration.MaxPosition))
                     Assert.Contains($"visuals/valve-config{configuration.Configuration}-pos{picture}.png", pictures);
             }
-        }
+        });
     }
 }
