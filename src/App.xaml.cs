@@ -12,7 +12,7 @@ namespace ValveControl
         {
             base.OnStartup(e);
             // Every view model takes the valve from Splat, so it is registered before any view is
-            // built. Finding no valve ends the process inside this constructor.
+            // built. Finding no valve ends the process inside ValveInterface's constructor.
             Locator.CurrentMutable.RegisterConstant<IValveInterface>(new ValveInterface());
             new AppView { ViewModel = new AppViewModel() }.Show();
         }
