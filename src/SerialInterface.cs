@@ -23,7 +23,8 @@ namespace ValveControl
         public IObservable<SerialDatum> SerialData { get; }
         public IObservable<SerialException> SerialErrors { get; }
 
-        private readonly EventLoopScheduler _writeLoop = new EventLoopScheduler();
+        private readonly EventLoopScheduler _writeThread = new EventLoopScheduler();
+        private readonly IScheduler _writeLoop;
         private const int PollDelay = 10;
 
         public SerialInterface(string name)
@@ -36,6 +37,9 @@ namespace ValveControl
             }
 
             _serialPort = port;
+            // A write that times out or fails because the device is gone is dropped, where it would
+            // end the process from the write thread.
+            _writeLoop = _writeThread.Catch<Exception>(e => e is System.IO.IOException || e is InvalidOperationException || e is TimeoutException);
             // DataReceived fires on a SerialPort worker thread, so these streams emit off the UI
             // thread.
             RawSerialData = Observable.FromEventPattern<SerialDataReceivedEventHandler, SerialDataReceivedEventArgs>(
@@ -55,7 +59,9 @@ namespace ValveControl
                 .Select(bufferedList => new string(bufferedList[0].ToArray()))
                 .Publish()
                 .RefCount();
-            // Each line is parsed once, and the shared result is split into data and errors.
+            // Each line is parsed once, and the shared result is split into data and errors. A line
+            // that is no reply at all, such as noise as the port opens, is dropped, so it cannot end
+            // the shared stream.
             var combinedData = RawSerialData.Select<string, (SerialDatum, SerialException)>(serialDatum =>
             {
                 try
@@ -65,6 +71,10 @@ namespace ValveControl
                 catch (SerialException errorException)
                 {
                     return (null, errorException);
+                }
+                catch (Exception e) when (e is ArgumentOutOfRangeException || e is FormatException || e is OverflowException)
+                {
+                    return (null, null);
                 }
             }).Publish().RefCount();
 
@@ -160,7 +170,7 @@ namespace ValveControl
         public void Dispose()
         {
             _serialPort?.Dispose();
-            _writeLoop?.Dispose();
+            _writeThread?.Dispose();
         }
     }
 }

@@ -38,7 +38,8 @@ namespace ValveControl
                     .DisposeWith(disposer);
 
                 this.OneWayBind(ViewModel, viewModel => viewModel.ConfigurationString,
-                    view => view.ConfigurationBlock.Text, configurationText => "Configuration: " + configurationText);
+                    view => view.ConfigurationBlock.Text, configurationText => "Configuration: " + configurationText)
+                    .DisposeWith(disposer);
 
                 // Calibration runs every time this view is activated, which gives the calibration
                 // at start-up.

@@ -17,7 +17,7 @@ namespace ValveControl
     public class ValveInterface : IValveInterface
     {
         private readonly SerialInterface _interface;
-        private IObservable<int> _movementStarter;
+        private IObservable<ValveStatus> _movementStarter;
 
         public Task<ValveConfiguration> Configuration { get; }
 
@@ -31,8 +31,8 @@ namespace ValveControl
             if (position < 1 || position > config.MaxPosition)
                 throw new ArgumentOutOfRangeException("position");
             _interface.WriteProperty("B1", position);
-            // Completes at the next Position value, with polling on the task pool so B1 is still
-            // queried while awaiting.
+            // Completes once the valve reports a move or calibration, with polling on the task pool
+            // so B1 is still queried while awaiting.
             await _movementStarter;
         }
 
@@ -110,7 +110,9 @@ namespace ValveControl
 
             _movementStarter = Observable.Using(
                 () => Observable.Interval(TimeSpan.FromMilliseconds(25)).ObserveOn(RxApp.TaskpoolScheduler).Subscribe(_ => _interface.QueryProperty("B1")),
-                poller => Position.FirstAsync()
+                // Status and Position replay their value from before the write; only a status
+                // other than Ready shows that the valve has started.
+                poller => Status.FirstAsync(status => status != ValveStatus.Ready)
             );
 
             // Only the first A7 reply is used; its text is parsed as an int, so a non-numeric

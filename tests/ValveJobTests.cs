@@ -108,6 +108,8 @@ namespace ValveControl.Tests
 
             var busy = Until(position.WhenAnyValue(x => x.Status), status => status == ValveStatus.Busy);
             await position.SetPositionCommand.Execute(target).Timeout(Patience);
+            // The command ends once the valve has started to move, not on the position it replays.
+            Assert.Equal(ValveStatus.Busy, await Locator.Current.GetService<IValveInterface>().Status.FirstAsync());
             await busy;
             // The valve stays Busy for a while after the command ends, and neither command may run.
             await Until(position.SetPositionCommand.IsExecuting, executing => !executing);
@@ -151,6 +153,7 @@ namespace ValveControl.Tests
 
             var calibrating = Until(statusBar.WhenAnyValue(x => x.Status), status => status == ValveStatus.Calibrating);
             await statusBar.CalibrateCommand.Execute().Timeout(Patience);
+            Assert.Equal(ValveStatus.Calibrating, await Locator.Current.GetService<IValveInterface>().Status.FirstAsync());
             await calibrating;
 
             await Until(statusBar.WhenAnyValue(x => x.Status, x => x.Position),
