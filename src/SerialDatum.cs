@@ -35,11 +35,11 @@ namespace ValveControl
             // For <1 XY=3\r the data is "3\r", and int.Parse accepts the trailing '\r' as
             // whitespace. A line with no '!', '"' or '=' makes Substring throw
             // ArgumentOutOfRangeException.
-            int number = dataString.IndexOf('=');
+            int equalsIndex = dataString.IndexOf('=');
             return new SerialDatum
             {
-                Property = dataString.Substring(number - 2, 2),
-                Data = int.Parse(dataString.Substring(number + 1, dataString.Length - (number + 1)))
+                Property = dataString.Substring(equalsIndex - 2, 2),
+                Data = int.Parse(dataString.Substring(equalsIndex + 1, dataString.Length - (equalsIndex + 1)))
             };
         }
     }

@@ -62,11 +62,11 @@ namespace ValveControl
             // Each line is parsed once, and the shared result is split into data and errors. A line
             // that is no reply at all, such as noise as the port opens, is dropped, so it cannot end
             // the shared stream.
-            var combinedData = RawSerialData.Select<string, (SerialDatum, SerialException)>(serialDatum =>
+            var combinedData = RawSerialData.Select<string, (SerialDatum, SerialException)>(line =>
             {
                 try
                 {
-                    return (SerialDatum.ToSerialDatum(serialDatum), null);
+                    return (SerialDatum.ToSerialDatum(line), null);
                 }
                 catch (SerialException errorException)
                 {
