@@ -12,7 +12,6 @@ namespace ValveControl
         public ImageView()
         {
             InitializeComponent();
-            var mainWindow = (AppView) System.Windows.Application.Current.MainWindow;
 
             ViewModel = new ImageViewModel();
 

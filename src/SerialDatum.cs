@@ -18,7 +18,7 @@ namespace ValveControl
             int errorIndex = dataString.IndexOf('!');
             if (errorIndex != -1)
             {
-                throw new SerialException(dataString.Substring(errorIndex - 2, 2), $"{dataString.Substring(errorIndex + 1, dataString.Length - (errorIndex + 1))}");
+                throw new SerialException(dataString.Substring(errorIndex - 2, 2), dataString.Substring(errorIndex + 1, dataString.Length - (errorIndex + 1)));
             }
             // For <1 A0#"X"\r the code is the two characters three before the quote ("A0"). The
             // data drops the closing quote and the trailing '\r' ("X").

@@ -30,13 +30,12 @@ namespace ValveControl
         public SerialInterface(string name)
         {
             // SerialPortNotFound ends the process, so _serialPort is never null past this point.
-            var port = GetSerialPortByName(name);
-            if (port == null)
+            _serialPort = GetSerialPortByName(name);
+            if (_serialPort == null)
             {
                 SerialPortNotFound();
             }
 
-            _serialPort = port;
             // A write that times out or fails because the device is gone is dropped, where it would
             // end the process from the write thread.
             _writeLoop = _writeThread.Catch<Exception>(e => e is System.IO.IOException || e is InvalidOperationException || e is TimeoutException);

@@ -17,10 +17,6 @@ namespace ValveControl
     /// </summary>
     public class ViewModelBase : ReactiveObject, IActivatableViewModel
     {
-        readonly ValveStatus DefaultStatus;
-        readonly int DefaultPosition;
-
-
         [ObservableAsProperty]
         public ValveStatus Status { get; }
 
