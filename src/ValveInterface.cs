@@ -89,7 +89,7 @@ namespace ValveControl
                             return Observable.Concat(
                                 (status == ValveStatus.Busy ? plainStatus.Throttle(TimeSpan.FromMilliseconds(50)) : plainStatus)
                                     .Select(currentStatus => currentStatus != ValveStatus.Ready)
-                                    .TakeWhile(isReady => isReady)
+                                    .TakeWhile(isNotReady => isNotReady)
                                     .StartWith(true),
                                 Observable.Return(false)
                             );
